@@ -1,0 +1,28 @@
+namespace fenvaTia
+{
+    partial class LicenceAgreementForm
+    {
+        private System.Windows.Forms.Button acceptButton;
+        private System.Windows.Forms.Button declineButton;
+        private System.Windows.Forms.Button backButton;
+        private System.Windows.Forms.CheckBox agreementCheckBox;
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(800, 450);
+            this.Text = "Form1";
+        }
+    }
+}
