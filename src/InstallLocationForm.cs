@@ -942,7 +942,7 @@ namespace fenvaTia
             return "acad.exe";
         }
 
-        private Image LoadEmbeddedImage(string resourcePath)
+        internal static Image LoadEmbeddedImage(string resourcePath)
         {
             using (Stream imageStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
             {

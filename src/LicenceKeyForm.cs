@@ -45,6 +45,12 @@ namespace fenvaTia
         private sealed partial class InstallerUserException : Exception {
             public string UserMessage { get; }
             public string ContextKey { get; }
+
+            public InstallerUserException(string userMessage, string contextKey, string message, Exception? inner)
+                : base(message, inner) {
+                UserMessage = userMessage;
+                ContextKey = contextKey;
+            }
         }
 
         // UI Controls
@@ -416,13 +422,13 @@ namespace fenvaTia
         /// the message groups in BuildActivationFailureMessage.
         /// </summary>
         private static string MapActivationFailureContext(HttpStatusCode status) {
-            if (status == HttpStatusCode.BadRequest || status == HttpStatusCode.UnprocessableEntity)
+            if (status == HttpStatusCode.BadRequest || status == (HttpStatusCode)422)
                 return "LICENCE_KEY_INVALID";
             if (status == HttpStatusCode.Unauthorized || status == HttpStatusCode.Forbidden)
                 return "AUTH_FAILED";
             if (status == HttpStatusCode.Conflict)
                 return "ACTIVATION_CONFLICT";
-            if (status == HttpStatusCode.TooManyRequests)
+            if (status == (HttpStatusCode)429)
                 return "RATE_LIMITED";
             if ((int)status >= 500)
                 return "SERVER_ERROR";
@@ -433,7 +439,7 @@ namespace fenvaTia
             // Try to parse server error for better user feedback
             var serverError = TryExtractServerError(responseJson);
 
-            if (status == HttpStatusCode.BadRequest || status == HttpStatusCode.UnprocessableEntity) {
+            if (status == HttpStatusCode.BadRequest || status == (HttpStatusCode)422) {
                 return InstallerErrors.SafeServerMessageOrFallback(
                     serverError,
                     "That licence key could not be verified. Check the key then try again.");
@@ -448,7 +454,7 @@ namespace fenvaTia
                     serverError,
                     "This licence key appears to be in use already. Support can help move the activation to this device.");
             }
-            if (status == HttpStatusCode.TooManyRequests) {
+            if (status == (HttpStatusCode)429) {
                 return InstallerErrors.SafeServerMessageOrFallback(
                     serverError,
                     "Too many attempts. Wait a few minutes then try again.");
@@ -468,7 +474,7 @@ namespace fenvaTia
         /// Prefers the "error" field of a JSON body. If that field is absent, it returns the whole
         /// body trimmed. It returns "" when the body is blank or cannot be parsed as an ApiError.
         /// </summary>
-        private static string TryExtractServerError(string? responseJson) {
+        internal static string TryExtractServerError(string? responseJson) {
             try {
                 if (string.IsNullOrWhiteSpace(responseJson))
                     return "";
@@ -638,10 +644,10 @@ namespace fenvaTia
         }
 
         /// <summary>
-        /// The 15-second timeout applies to both the activation post and the health check. When it
-        /// expires, the request surfaces as a TaskCanceledException.
+        /// The 15-second timeout applies to the activation post, the health check and the Installing
+        /// step's downloads. When it expires, the request surfaces as a TaskCanceledException.
         /// </summary>
-        private HttpClient CreateHttpClient() {
+        internal static HttpClient CreateHttpClient() {
             var handler = new HttpClientHandler(); // proxy/driver/certs handled by system
             var client = new HttpClient(handler) {
                 BaseAddress = new Uri(ServerBaseUrl),
@@ -781,6 +787,25 @@ namespace fenvaTia
             }
 
             return trimmed;
+        }
+
+        /// <summary>
+        /// Returns the first non-blank value of the property, trimmed. Null when there is none or
+        /// WMI cannot be queried, so the caller moves on to its next source.
+        /// </summary>
+        private static string? TryGetWmiValue(string query, string property) {
+            try {
+                using var searcher = new ManagementObjectSearcher(query);
+                foreach (ManagementBaseObject item in searcher.Get()) {
+                    var value = item[property]?.ToString()?.Trim();
+                    if (!string.IsNullOrWhiteSpace(value))
+                        return value;
+                }
+                return null;
+            }
+            catch {
+                return null;
+            }
         }
 
         private static string? TryGetMachineGuid() {
