@@ -29,6 +29,7 @@ namespace fenvaTia.Tests
                 addOnIds: new Dictionary<string, Guid> { { "Survey Tools", SurveyToolsId } },
                 licenceZip: TestUi.Zip("licence/galroTix.lic")));
             string host = InstallLocationTests.HostFolder("AutoCAD 2025", "acad.exe");
+            File.WriteAllText(Path.Combine(host, "galroTix.dll"), "an older version");
             TestUi.Field<TextBox>(form, "installPathTextBox").Text = host;
             CheckedListBox list = TestUi.Field<HeaderCheckedListBox>(form, "filesCheckListBox");
             list.SetItemChecked(list.Items.IndexOf("Survey Tools"), false);
@@ -69,6 +70,7 @@ namespace fenvaTia.Tests
                 string target = host;
                 foreach (string file in new[] { "galroTix.dll", "bin/galroTix.Core.dll", "packages/Roads.pkg", "packages/Drainage.pkg", "licence/galroTix.lic" })
                     Assert.True(File.Exists(Path.Combine(target, file)), file);
+                Assert.Equal("galroTix.dll", File.ReadAllText(Path.Combine(target, "galroTix.dll")));
                 Assert.False(File.Exists(Path.Combine(target, "addons/SurveyTools.dll")));
                 Assert.Equal(3, server.Requests.Count);
                 JObject first = JObject.Parse(server.Requests[0].Substring(server.Requests[0].IndexOf(' ') + 1));

@@ -59,7 +59,7 @@ namespace fenvaTia.Tests
         [Fact]
         public void ServerStatusFollowsTheHealthCall()
         {
-            using (TestServer server = new TestServer((context, body) => TestServer.Reply(context, context.Request.Url.AbsolutePath == "/health" ? 200 : 404, "")))
+            using (TestServer server = new TestServer((context, body) => TestServer.Reply(context, 404, "")))
             {
                 LicenceKeyForm form = TestUi.Begin(new LicenceKeyForm());
                 Label status = TestUi.Field<Label>(form, "statusLabel");
@@ -81,7 +81,7 @@ namespace fenvaTia.Tests
             var cases = new[]
             {
                 (400, "{\"error\": \"Key format rejected.\"}", "Key format rejected.", "LICENCE_KEY_INVALID"),
-                (422, "<html>Unprocessable</html>", "That licence key could not be verified. Check the key then try again.", "LICENCE_KEY_INVALID"),
+                (422, "{\"error\": \"<b>Unprocessable</b>\"}", "That licence key could not be verified. Check the key then try again.", "LICENCE_KEY_INVALID"),
                 (401, "", "This licence key cannot be activated. Contact your administrator.", "AUTH_FAILED"),
                 (403, "{\"error\": \"Licence revoked.\"}", "Licence revoked.", "AUTH_FAILED"),
                 (409, "{\"error\": \"" + new string('x', 201) + "\"}", "This licence key appears to be in use already. Support can help move the activation to this device.", "ACTIVATION_CONFLICT"),

@@ -24,6 +24,7 @@ namespace fenvaTia.Tests
     {
         public static readonly string RegistryCopy = Path.Combine(Path.GetTempPath(), "fenvaTia-registry-" + Guid.NewGuid().ToString("N"));
         private static readonly List<Form> _opened = new List<Form>();
+        private static System.Windows.Forms.Timer _messageBoxCloser;
 
         static TestUi()
         {
@@ -105,8 +106,9 @@ namespace fenvaTia.Tests
         /// </summary>
         private static void StartMessageBoxCloser()
         {
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (_, __) =>
+            _messageBoxCloser?.Dispose();
+            _messageBoxCloser = new System.Windows.Forms.Timer { Interval = 50 };
+            _messageBoxCloser.Tick += (_, __) =>
             {
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
                 {
@@ -115,7 +117,7 @@ namespace fenvaTia.Tests
                     box.Close();
                 }
             };
-            timer.Start();
+            _messageBoxCloser.Start();
         }
 
         public static string TempFolder(string name = "")
@@ -170,8 +172,9 @@ namespace fenvaTia.Tests
     }
 
     /// <summary>
-    /// The test's own licence server on a loopback port: each request is answered by the test's
-    /// handler, and LICENCE_SERVER_BASEURL points the installer at it.
+    /// The test's own licence server on a loopback port: it answers health checks, each other
+    /// request is answered by the test's handler, and LICENCE_SERVER_BASEURL points the installer
+    /// at it.
     /// </summary>
     internal sealed class TestServer : IDisposable
     {
@@ -196,10 +199,19 @@ namespace fenvaTia.Tests
                 HttpListenerContext context;
                 try { context = _listener.GetContext(); }
                 catch { return; }
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                lock (Requests)
-                    Requests.Add(context.Request.Url.AbsolutePath + " " + body);
-                _handler(context, body);
+                // Health checks, from this test's key step or an earlier one's, are answered here
+                // and not recorded.
+                if (context.Request.Url.AbsolutePath == "/health")
+                {
+                    Reply(context, 200, "OK");
+                }
+                else
+                {
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    lock (Requests)
+                        Requests.Add(context.Request.Url.AbsolutePath + " " + body);
+                    _handler(context, body);
+                }
                 context.Response.Close();
             }
         }
@@ -212,6 +224,7 @@ namespace fenvaTia.Tests
         public static void Reply(HttpListenerContext context, int status, byte[] body)
         {
             context.Response.StatusCode = status;
+            context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);
         }
 
