@@ -32,6 +32,9 @@ namespace fenvaTia.Tests
             // stubs/. Mono reads MONO_REGISTRY_PATH on the first registry access.
             CopyFolder(Path.Combine(FindRepoRoot(), "stubs", "registry"), RegistryCopy);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryCopy);
+            // Until a test starts its own server, the key step's health checks go to a closed
+            // loopback port, never to the code's default server.
+            Environment.SetEnvironmentVariable("LICENCE_SERVER_BASEURL", "http://127.0.0.1:" + FreePort());
         }
 
         /// <summary>Messages shown so far, as "title|text".</summary>
