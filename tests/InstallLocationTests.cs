@@ -57,7 +57,7 @@ namespace fenvaTia.Tests
             string localAppData = UseLocalAppData();
             Directory.CreateDirectory(Path.Combine(localAppData, "Autodesk", "AutoCAD 2025", "R25.0"));
             Directory.CreateDirectory(Path.Combine(localAppData, "Autodesk", "AutoCAD 2025", "R25.1"));
-            InstallLocationForm form = TestUi.Begin(NewForm("ACAD-NET8"));
+            InstallLocationForm form = TestUi.Begin(NewForm("ACAD-NET8", softwareId: Guid.NewGuid()));
             Assert.Equal("galroTix Installer Wizard - Choose AutoCAD Location", form.Text);
 
             Choose(form, HostFolder("AutoCAD 2025", "acad.exe"));
@@ -70,7 +70,9 @@ namespace fenvaTia.Tests
             string target = Path.Combine(localAppData, "Autodesk", "AutoCAD 2025", "R25.1", "enu");
             Assert.True(TestUi.HasLabel(installing, "Installing to: " + target));
             Assert.True(Directory.Exists(target));
-            installing.Dispose();
+            // Nothing listens on the server port, so the install stops with its own message.
+            Assert.True(TestUi.Pump(() => TestUi.Messages.Count > 0));
+            Assert.EndsWith("Error code: SERVER_UNREACHABLE", TestUi.Messages.Single());
         }
 
         [Fact]
