@@ -516,6 +516,7 @@ namespace fenvaTia
             _detectedVersionText = "";
             _detectedYear = 0;
             versionLabel.Text = "";
+            Image previousImage = statusPictureBox.Image;
 
             if (!Directory.Exists(path))
             {
@@ -571,6 +572,7 @@ namespace fenvaTia
                 }
             }
 
+            previousImage?.Dispose();
             UpdateNextButtonState();
             // The status label is moved up by 6 pixels after validation, and the version label is
             // placed under it again because AutoSize may have changed its height.
@@ -946,8 +948,11 @@ namespace fenvaTia
         {
             using (Stream imageStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
             {
+                // The image is copied, as GDI+ needs the stream an image was read from for as
+                // long as that image lives.
                 if (imageStream != null)
-                    return Image.FromStream(imageStream);
+                    using (Image image = Image.FromStream(imageStream))
+                        return new Bitmap(image);
 
                 InstallerErrors.ShowUserError(
                     "Resource Error",
@@ -968,6 +973,8 @@ namespace fenvaTia
             Size newSize = GetScaledSize(image.Size, maxDimension);
             Bitmap scaledBitmap = new Bitmap(newSize.Width, newSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
+            // The image handed in is freshly loaded by every caller, so it is disposed once drawn.
+            using (image)
             using (Graphics graphics = Graphics.FromImage(scaledBitmap))
             {
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;

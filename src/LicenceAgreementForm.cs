@@ -205,8 +205,13 @@ namespace fenvaTia
 
             using (Stream? stream = assembly.GetManifestResourceStream(resourcePath))
             {
+                // The image is copied, as GDI+ needs the stream an image was read from for as
+                // long as that image lives.
                 if (stream != null)
-                    return Image.FromStream(stream);
+                {
+                    using Image image = Image.FromStream(stream);
+                    return new Bitmap(image);
+                }
             }
 
             // Reached only when the resource lookup returned null.

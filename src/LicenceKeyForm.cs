@@ -74,7 +74,10 @@ namespace fenvaTia
 
             // Polls the health endpoint every 2.5 seconds. Exceptions are swallowed, so a failed
             // check cannot crash the UI thread from an async void handler.
-            connectionCheckTimer = new Timer { Interval = 2500 };
+            // The timer lives in components, so it is disposed with the form, and it runs only while
+            // the step is shown.
+            connectionCheckTimer = new Timer(components) { Interval = 2500 };
+            VisibleChanged += (_, __) => connectionCheckTimer.Enabled = Visible;
             connectionCheckTimer.Tick += async (_, __) =>
             {
                 try { await UpdateConnectionStatusAsync(); }
@@ -178,7 +181,7 @@ namespace fenvaTia
             licenceKeyTextBox.KeyDown += (_, e) => {
                 if (e.Control && e.KeyCode == Keys.V) {
                     PasteLicenseKey();
-                    e.Handled = true;
+                    e.SuppressKeyPress = true;
                 }
             };
 
@@ -623,6 +626,7 @@ namespace fenvaTia
         /// </summary>
         private async Task UpdateConnectionStatusAsync() {
             bool serverOnline = await IsServerAvailableAsync();
+            var previousImage = statusPictureBox.Image;
 
             if (serverOnline) {
                 statusPictureBox.Image = ScaleImage(LoadEmbeddedImage("fenvaTia.Resources.Check_Icon.png"), 20);
@@ -639,6 +643,7 @@ namespace fenvaTia
                     statusPictureBox,
                     "No server connection detected.\nCheck your internet connection and try again.\nContact support@installer-vendor.example for manual activation.");
             }
+            previousImage?.Dispose();
 
             statusLabel.Location = new Point(statusPictureBox.Left - statusLabel.PreferredWidth - 3, 286);
         }
@@ -857,15 +862,14 @@ namespace fenvaTia
                 }
             }
             string formattedKey = FormatLicenseKeyWithDashes(unformattedKey);
-            int newCursorPosition = formattedKey.Length;
+            int newCursorPosition = count == 0 ? 0 : formattedKey.Length;
             int alphanumCount = 0;
-            for (int i = 0; i < formattedKey.Length; i++) {
+            for (int i = 0; count > 0 && i < formattedKey.Length; i++) {
                 if (char.IsLetterOrDigit(formattedKey[i])) {
                     alphanumCount++;
                 }
-                // The test is >= and not ==, so that a count of 0 stops on the first character.
-                // The caret then lands at 1 even when it was at the start. Only when the key is
-                // empty does it fall back to formattedKey.Length.
+                // A count of 0 keeps the caret at the start and skips this loop. Otherwise it
+                // lands after the count-th letter or digit, or at the end when there are fewer.
                 if (alphanumCount >= count) {
                     newCursorPosition = i + 1;
                     break;
@@ -926,8 +930,12 @@ namespace fenvaTia
             using var stream = System.Reflection.Assembly
                 .GetExecutingAssembly()
                 .GetManifestResourceStream(resourcePath);
-            if (stream != null)
-                return Image.FromStream(stream);
+            // The image is copied, as GDI+ needs the stream an image was read from for as long as
+            // that image lives.
+            if (stream != null) {
+                using var image = Image.FromStream(stream);
+                return new Bitmap(image);
+            }
 
             throw new InstallerUserException(
                 "The installer is missing required resources. Please reinstall.",
@@ -946,6 +954,8 @@ namespace fenvaTia
             // A premultiplied ARGB bitmap keeps transparency when the icon is drawn scaled.
             var bmp = new Bitmap(newSize.Width, newSize.Height, PixelFormat.Format32bppPArgb);
 
+            // The image handed in is freshly loaded by every caller, so it is disposed once drawn.
+            using (image)
             using (var g = Graphics.FromImage(bmp)) {
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 g.CompositingMode = CompositingMode.SourceOver;
