@@ -42,7 +42,7 @@ namespace fenvaTia
             public string? error { get; set; }
         }
 
-        private sealed partial class InstallerUserException : Exception {
+        private sealed class InstallerUserException : Exception {
             public string UserMessage { get; }
             public string ContextKey { get; }
 
@@ -654,11 +654,10 @@ namespace fenvaTia
         /// </summary>
         internal static HttpClient CreateHttpClient() {
             var handler = new HttpClientHandler(); // proxy/driver/certs handled by system
-            var client = new HttpClient(handler) {
+            return new HttpClient(handler) {
                 BaseAddress = new Uri(ServerBaseUrl),
                 Timeout = TimeSpan.FromSeconds(15)
             };
-            return client;
         }
 
         private async Task<bool> IsServerAvailableAsync() {
@@ -758,12 +757,12 @@ namespace fenvaTia
                     RegistryView.Registry64);
 
                 using var key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\SQMClient", false);
-                var tmp = (key?.GetValue("MachineId")?.ToString() ?? "").Trim();
+                var machineId = (key?.GetValue("MachineId")?.ToString() ?? "").Trim();
 
-                if (string.IsNullOrWhiteSpace(tmp))
+                if (string.IsNullOrWhiteSpace(machineId))
                     throw new Exception("MachineId was empty.");
 
-                return tmp.Trim('{', '}');
+                return machineId.Trim('{', '}');
             }
             catch (Exception ex) {
                 throw new InstallerUserException(
@@ -949,8 +948,7 @@ namespace fenvaTia
                 throw new ArgumentNullException(nameof(image)); 
             }
 
-            Size orig = image.Size;
-            Size newSize = GetScaledSize(orig, maxDimension);
+            Size newSize = GetScaledSize(image.Size, maxDimension);
             // A premultiplied ARGB bitmap keeps transparency when the icon is drawn scaled.
             var bmp = new Bitmap(newSize.Width, newSize.Height, PixelFormat.Format32bppPArgb);
 
