@@ -626,8 +626,8 @@ namespace fenvaTia
         {
             try
             {
-                string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                if (string.IsNullOrWhiteSpace(lad)) return "";
+                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                if (string.IsNullOrWhiteSpace(localAppData)) return "";
 
                 // Determine the BricsCAD major version from the EXE's ProductMajorPart, else from the path.
                 int major = 0;
@@ -649,7 +649,7 @@ namespace fenvaTia
 
                 // Layout: <LocalAppData>\Bricsys\BricsCAD\V{major}x64\<language>\...
                 string productDir = "V" + major + "x64";
-                string productDirFull = Path.Combine(lad, "Bricsys", "BricsCAD", productDir);
+                string productDirFull = Path.Combine(localAppData, "Bricsys", "BricsCAD", productDir);
 
                 // Use the detected language folder when available; default to en_US.
                 string profileId = "en_US";
@@ -673,12 +673,12 @@ namespace fenvaTia
                 }
                 catch { }
 
-                string enuDir = Path.Combine(productDirFull, profileId);
+                string profileDir = Path.Combine(productDirFull, profileId);
                 // The profile folder is created so later copies have a target even if BricsCAD has
                 // never been started for this user. Any failure here is caught below and returns
                 // "".
-                Directory.CreateDirectory(enuDir);
-                return enuDir;
+                Directory.CreateDirectory(profileDir);
+                return profileDir;
             }
             catch
             {
